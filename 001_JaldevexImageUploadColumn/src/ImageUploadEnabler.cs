@@ -3,7 +3,6 @@ using System.Security.Principal;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Jaldevex.ImageUploadColumnCommon;
-using Jaldevex.ImageUploadColumnCommon.Utility;
 using Microsoft.SharePoint.Utilities;
 using System.IO;
 using System.Web;
@@ -242,7 +241,7 @@ namespace Jaldevex.ImageUploadColumn
 						}
 
 						SPFolder folder = GetUploadFolder(_list, subFolderName, true);
-						String strFileName = Url.GetFileNameFromURL(file.FileName);
+						String strFileName = Utility.Url.GetFileNameFromURL(file.FileName);
 						spfile = folder.Files.Add(strFileName, bytesImage, true);
 					});
 			}

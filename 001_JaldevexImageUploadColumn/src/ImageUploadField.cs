@@ -14,6 +14,7 @@ using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.Security;
 
 using Jaldevex.ImageUploadColumnCommon;
+using Jaldevex.ImageUploadColumn.Resources;
 
 namespace Jaldevex.ImageUploadColumn
 {

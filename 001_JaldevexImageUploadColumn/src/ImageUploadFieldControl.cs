@@ -8,6 +8,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 using Microsoft.SharePoint;
 using Jaldevex.ImageUploadColumnCommon;
+using Jaldevex.ImageUploadColumn.Resources;
 using Microsoft.SharePoint.Administration;
 
 namespace Jaldevex.ImageUploadColumn

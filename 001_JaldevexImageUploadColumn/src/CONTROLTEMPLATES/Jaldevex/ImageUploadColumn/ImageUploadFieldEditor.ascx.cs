@@ -8,6 +8,7 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Jaldevex.ImageUploadColumnCommon;
+using Jaldevex.ImageUploadColumn.Resources;
 using System.Web.UI;
 using System.Drawing;
 using Jaldevex.ImageUploadColumnPL;
@@ -210,8 +211,8 @@ namespace Jaldevex.ImageUploadColumn.CONTROLTEMPLATES.Jaldevex.ImageUploadColumn
                 // the item form to Source, with no link display and no resize.
                 if (!IsPostBack)
                 {
-                    _sizeEditor.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeType : ImageSizeType.Original);
-                    _sizeEditorInItemForm.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeTypeInItemForm : ImageSizeType.Source);
+                    _sizeEditor.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeType : ImageSizeType.Default);
+                    _sizeEditorInItemForm.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeTypeInItemForm : ImageSizeType.AsInListViews);
                     CheckShowAsLink.Checked = (imageField != null) ? imageField.ShowAsLink : false;
                     CheckShowAsLink.Text = Jaldevex_ImageUpload.txt_ShowAsLink;
 
