@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Jaldevex.ImageUploadColumn.Layouts.Jaldevex.ImageUploadColumn.ImageUploadHandler, Jaldevex.ImageUploadColumn" %>
