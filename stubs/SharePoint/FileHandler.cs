@@ -1,0 +1,47 @@
+// Stands in for SharePoint 2010's serving of stored files: files kept in the in-memory object model
+// are answered at their server-relative URLs.
+using System.Web;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint.StandIn
+{
+    /// <summary>
+    /// Registered as a module (httpModules / modules), it answers every request whose path names a file
+    /// stored in the content site's root web, with a content type from the extension, and lets the
+    /// others through. Registered as a handler, it answers 404 when the path names no stored file.
+    /// </summary>
+    public sealed class FileHandler : IHttpHandler, IHttpModule
+    {
+        public bool IsReusable { get { return true; } }
+
+        public void ProcessRequest(HttpContext context)
+        {
+            if (!Serve(context))
+                context.Response.StatusCode = 404;
+        }
+
+        public void Init(HttpApplication application)
+        {
+            application.BeginRequest += (sender, e) =>
+            {
+                if (Serve(application.Context))
+                    application.CompleteRequest();
+            };
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static bool Serve(HttpContext context)
+        {
+            var web = SPWebService.ContentService.WebApplications[0].Sites[0].RootWeb;
+            var file = web.GetFileOrFolderObject(context.Request.Path) as SPFile;
+            if (file == null)
+                return false;
+            context.Response.ContentType = MimeMapping.GetMimeMapping(file.Name);
+            context.Response.BinaryWrite(file.OpenBinary());
+            return true;
+        }
+    }
+}
