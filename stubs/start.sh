@@ -4,7 +4,7 @@
 #   stubs/start.sh [port]       serve in the foreground (Ctrl-C stops); port 8080 unless given
 #   stubs/start.sh -d [port]    start in the background and return once the site answers
 #   stubs/stop.sh               stop a background start
-# SKIP_BUILD=1 takes the assemblies already built.
+# SKIP_BUILD=1 takes the assemblies already built; SITE=<folder> lays the web root there instead of site/.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 root=$(pwd)
@@ -24,8 +24,8 @@ fi
 main=001_JaldevexImageUploadColumn
 [ "${SKIP_BUILD:-}" = 1 ] || dotnet build -nologo -v q "$main/Jaldevex.ImageUploadColumn.csproj"
 
-site="$root/site"
-"$root/stubs/stop.sh" >/dev/null 2>&1 || true
+site=${SITE:-$root/site}
+SITE="$site" "$root/stubs/stop.sh" >/dev/null 2>&1 || true
 rm -rf "$site"
 mkdir -p "$site/bin" "$site/_controltemplates/Jaldevex.ImageUploadColumn" "$site/_layouts/Jaldevex.ImageUploadColumn" \
   "$site/_layouts/images" "$site/_admin/Jaldevex.ImageUploadColumnPL" "$site/FEATURES/Jaldevex.ImageUploadColumn" "$site/XML" "$site/run"
@@ -76,6 +76,6 @@ for i in $(seq 1 120); do
 done
 echo "Image Upload column in the SharePoint stand-in: http://127.0.0.1:$port/_layouts/listview.aspx"
 if [ "$background" = 0 ]; then
-  trap '"$root/stubs/stop.sh"' INT TERM EXIT
+  trap 'SITE="$site" "$root/stubs/stop.sh"' INT TERM EXIT
   wait "$(cat "$run/mono.pid")"
 fi

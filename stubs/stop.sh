@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stops what stubs/start.sh started.
 cd "$(dirname "$0")/.."
-run=site/run
+run=${SITE:-site}/run
 [ -f "$run/nginx.pid" ] && kill "$(cat "$run/nginx.pid")" 2>/dev/null
 [ -f "$run/mono.pid" ] && kill "$(cat "$run/mono.pid")" 2>/dev/null
 rm -f "$run/nginx.pid" "$run/mono.pid"
