@@ -40,6 +40,7 @@ cp 003_JaldevexImageUploadColumnPLLayou/src/*.aspx "$site/_admin/Jaldevex.ImageU
 [ -d 002_JaldevexImageUploadColumnCommon/example ] && cp 002_JaldevexImageUploadColumnCommon/example/* "$site/_layouts/"
 
 run="$site/run"
+mono="include /etc/nginx/fastcgi.conf; fastcgi_param PATH_INFO \"\"; fastcgi_pass 127.0.0.1:$((port + 1));"
 cat > "$run/nginx.conf" <<CONF
 worker_processes 1;
 pid $run/nginx.pid;
@@ -58,10 +59,10 @@ http {
     listen 127.0.0.1:$port;
     root $site;
     location ~ ^/(bin|run|FEATURES|XML)/ { return 404; }
-    location ~ \.(aspx|ashx|ascx|master|config)$ { include /etc/nginx/fastcgi_params; fastcgi_pass 127.0.0.1:$((port + 1)); }
+    location ~ \.(aspx|ashx|ascx|master|config)$ { $mono }
     location /_layouts/images/ { try_files \$uri /_layouts/images/blank.gif; }
     location / { try_files \$uri @mono; }
-    location @mono { include /etc/nginx/fastcgi_params; fastcgi_pass 127.0.0.1:$((port + 1)); }
+    location @mono { $mono }
   }
 }
 CONF
@@ -71,8 +72,7 @@ fastcgi-mono-server4 /applications=/:"$site" /socket=tcp:127.0.0.1:$((port + 1))
 echo $! > "$run/mono.pid"
 nginx -c "$run/nginx.conf"
 for i in $(seq 1 120); do
-  curl -s -o /dev/null "http://127.0.0.1:$port/_layouts/listview.aspx" && break
-  sleep 1
+  case $(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$port/_layouts/listview.aspx") in 000|502) sleep 1;; *) break;; esac
 done
 echo "Image Upload column in the SharePoint stand-in: http://127.0.0.1:$port/_layouts/listview.aspx"
 if [ "$background" = 0 ]; then

@@ -12,7 +12,7 @@
                     <asp:CheckBox ID="CheckBoxUseFilter" runat="server" />
                     <div id="DivFileExtensions" runat="server" style="padding-left:20px">
                         <asp:Label ID="lbChoiseFileExtensions" runat="server" /><br />
-                        <asp:CheckBoxList ID="CheckBoxList" runat="server" RepeatColumns="3" /><br />
+                        <asp:CheckBoxList ID="CheckBoxList" runat="server" RepeatColumns="3" EnableViewState="false" /><br />
                         <asp:Label ID="lbAdditionalFileExtensions" runat="server" /><br />
                         <asp:TextBox ID="TextBoxAdditionalExtensions" runat="server" Columns="30" /><br />
                         <asp:Label ID="lbExample" runat="server" />
