@@ -13,7 +13,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
     /// <summary>Starts the site in the stand-in with the start script on free loopback ports, and stops it.</summary>
     public sealed class SiteFixture : IDisposable
     {
-        readonly string _dir;
+        public readonly string Directory;
         public readonly string BaseUrl;
         public readonly HttpClient Client;
         public readonly HttpClient NoRedirect;
@@ -21,7 +21,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         public SiteFixture()
         {
             var port = FreePort();
-            _dir = Path.Combine(Path.GetTempPath(), "imageupload-site-" + port);
+            Directory = Path.Combine(Path.GetTempPath(), "imageupload-site-" + port);
             BaseUrl = "http://127.0.0.1:" + port;
             Script("start.sh", "-d " + port);
             var cookies = new CookieContainer();
@@ -32,13 +32,13 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         public void Dispose()
         {
             Script("stop.sh", "");
-            try { Directory.Delete(_dir, true); } catch { }
+            try { System.IO.Directory.Delete(Directory, true); } catch { }
         }
 
         void Script(string name, string args)
         {
             var info = new ProcessStartInfo("bash", Path.Combine(RepoRoot(), "stubs", name) + " " + args) { UseShellExecute = false, RedirectStandardOutput = true };
-            info.EnvironmentVariables["SITE"] = _dir;
+            info.EnvironmentVariables["SITE"] = Directory;
             info.EnvironmentVariables["SKIP_BUILD"] = "1";
             using (var process = Process.Start(info))
             {
