@@ -144,6 +144,7 @@ namespace Jaldevex.ImageUploadColumn
 
                 using (Stream stream = imageOrig.ToStream())
                 {
+                    stream.Position = 0; // ToStream leaves it at the end, which stored an empty thumbnail
                     // Overwrites any same-named file, so a thumbnail that could not be read above
                     // is replaced.
                     fileThumbnail = folderThumbnail.Files.Add(fileOrig.Name, stream, true);
