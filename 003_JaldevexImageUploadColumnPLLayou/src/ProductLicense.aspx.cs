@@ -325,6 +325,11 @@ namespace Jaldevex.ImageUploadColumnPL.Layouts.Jaldevex.ImageUploadColumnPL
 
 
                                     }
+                                    else
+                                    {
+                                        k = 1;
+                                        break;
+                                    }
                                 }
                                 if (k == 0)
                                 {
