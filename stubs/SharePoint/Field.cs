@@ -18,7 +18,7 @@ namespace Microsoft.SharePoint
     /// <summary>The field object itself is what its list keeps, with its custom properties.</summary>
     public class SPField
     {
-        private readonly Dictionary<string, object> _customProperties = new Dictionary<string, object>();
+        internal readonly Dictionary<string, object> CustomProperties = new Dictionary<string, object>();
 
         public SPField(SPFieldCollection fields, string fieldName)
         {
@@ -51,12 +51,12 @@ namespace Microsoft.SharePoint
         public object GetCustomProperty(string propertyName)
         {
             object value;
-            return _customProperties.TryGetValue(propertyName, out value) ? value : null;
+            return CustomProperties.TryGetValue(propertyName, out value) ? value : null;
         }
 
         public void SetCustomProperty(string propertyName, object propertyValue)
         {
-            _customProperties[propertyName] = propertyValue;
+            CustomProperties[propertyName] = propertyValue;
         }
 
         public virtual object GetFieldValue(string value)

@@ -7,7 +7,7 @@ namespace Microsoft.SharePoint.StandIn
 {
     /// <summary>
     /// Registered as a module (httpModules / modules), it answers every request whose path names a file
-    /// stored in the content site's root web, with a content type from the extension, and lets the
+    /// stored in a web of the content site, with a content type from the extension, and lets the
     /// others through. Registered as a handler, it answers 404 when the path names no stored file.
     /// </summary>
     public sealed class FileHandler : IHttpHandler, IHttpModule
@@ -35,13 +35,17 @@ namespace Microsoft.SharePoint.StandIn
 
         private static bool Serve(HttpContext context)
         {
-            var web = SPWebService.ContentService.WebApplications[0].Sites[0].RootWeb;
-            var file = web.GetFileOrFolderObject(context.Request.Path) as SPFile;
-            if (file == null)
-                return false;
-            context.Response.ContentType = MimeMapping.GetMimeMapping(file.Name);
-            context.Response.BinaryWrite(file.OpenBinary());
-            return true;
+            foreach (var web in SPWebService.ContentService.WebApplications[0].Sites[0].AllWebs)
+            {
+                var file = web.GetFileOrFolderObject(context.Request.Path) as SPFile;
+                if (file != null)
+                {
+                    context.Response.ContentType = MimeMapping.GetMimeMapping(file.Name);
+                    context.Response.BinaryWrite(file.OpenBinary());
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }

@@ -1,17 +1,27 @@
-// Stands in for SharePoint 2010's object model: lists, items, attachments, queries, folders and files.
-// In memory only: an item handle holds its own copy of the values until Update() stores them.
+// Stands in for SharePoint 2010's object model: lists, items, attachments, queries, folders, files and
+// list templates. In memory only: an item handle holds its own copy of the values until Update() stores them.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using Microsoft.SharePoint.Utilities;
 
 namespace Microsoft.SharePoint
 {
     public sealed class SPListCollection : ReadOnlyCollection<SPList>
     {
-        internal SPListCollection(IList<SPList> list) : base(list)
+        private readonly SPWeb _web;
+
+        internal SPListCollection(SPWeb web, IList<SPList> list) : base(list)
         {
+            _web = web;
+        }
+
+        /// <summary>Makes the list again in this web from the template, at the template's list URL; answers its id.</summary>
+        public Guid Add(string title, string description, SPListTemplate template)
+        {
+            return template.Create(_web, title).ID;
         }
 
         public SPList this[Guid uniqueID]
@@ -113,6 +123,14 @@ namespace Microsoft.SharePoint
 
         public void Update()
         {
+        }
+
+        /// <summary>Keeps the list in the site collection's templates under strName (replacing one of that name), with its content when bSaveData.</summary>
+        public void SaveAsTemplate(string strFileName, string strName, string strDescription, bool bSaveData)
+        {
+            var templates = ParentWeb.Site.Templates;
+            templates.RemoveAll(template => template.Name == strName);
+            templates.Add(new SPListTemplate(this, strName, bSaveData));
         }
 
         internal void Store(SPListItem item)
@@ -452,6 +470,90 @@ namespace Microsoft.SharePoint
         public void Delete()
         {
             ParentFolder.Files.Remove(this);
+        }
+    }
+
+    /// <summary>
+    /// A list saved as a template: its URL and columns (the field objects, with a copy of their custom
+    /// properties) and, with content, each item's values as its columns write them for a template
+    /// (GetFieldValueAsText during the save) and the files under its root folder.
+    /// </summary>
+    public sealed class SPListTemplate
+    {
+        private readonly string _url;
+        private readonly bool _attachments;
+        private readonly List<KeyValuePair<SPField, Dictionary<string, object>>> _columns = new List<KeyValuePair<SPField, Dictionary<string, object>>>();
+        private readonly List<Dictionary<string, string>> _items = new List<Dictionary<string, string>>();
+        private readonly Dictionary<string, byte[]> _files = new Dictionary<string, byte[]>();
+
+        internal SPListTemplate(SPList list, string name, bool saveData)
+        {
+            Name = name;
+            _url = list.RootFolder.Url;
+            _attachments = list.EnableAttachments;
+            foreach (var field in list.Fields)
+                _columns.Add(new KeyValuePair<SPField, Dictionary<string, object>>(field, new Dictionary<string, object>(field.CustomProperties)));
+            if (!saveData)
+                return;
+            foreach (var item in list.Items)
+                _items.Add(list.Fields.ToDictionary(field => field.InternalName, field => field.GetFieldValueAsText(item[field.Id])));
+            KeepFiles(list.RootFolder, "");
+        }
+
+        public string Name { get; }
+
+        private void KeepFiles(SPFolder folder, string path)
+        {
+            foreach (var file in folder.Files)
+                _files[path + file.Name] = file.Data;
+            foreach (var sub in folder.SubFolders)
+                KeepFiles(sub, path + sub.Name + "/");
+        }
+
+        /// <summary>
+        /// The list again in the web: each column made through its field type and added (so its OnAdded
+        /// runs), the files copied, then the items stored with the template's values.
+        /// </summary>
+        internal SPList Create(SPWeb web, string title)
+        {
+            var list = new SPList(web, title, _url) { EnableAttachments = _attachments };
+            foreach (var column in _columns.Where(c => list.Fields.Find(c.Key.InternalName) == null))
+            {
+                var field = (SPField)Activator.CreateInstance(column.Key.GetType(), list.Fields, column.Key.TypeAsString, column.Key.Title);
+                field.InternalName = column.Key.InternalName;
+                field.Required = column.Key.Required;
+                foreach (var property in column.Value)
+                    field.SetCustomProperty(property.Key, property.Value);
+                list.Fields.Add(field);
+            }
+            foreach (var file in _files)
+            {
+                var names = file.Key.Split('/');
+                var folder = list.RootFolder;
+                for (var i = 0; i < names.Length - 1; i++)
+                    folder = folder.SubFolders.Add(names[i]);
+                folder.Files.Add(names[names.Length - 1], file.Value, true);
+            }
+            foreach (var values in _items)
+            {
+                var item = list.AddItem();
+                foreach (var value in values)
+                    item[value.Key] = value.Value;
+                item.SystemUpdate(false);
+            }
+            return list;
+        }
+    }
+
+    public sealed class SPListTemplateCollection : ReadOnlyCollection<SPListTemplate>
+    {
+        internal SPListTemplateCollection(IList<SPListTemplate> list) : base(list)
+        {
+        }
+
+        public SPListTemplate this[string strListTemplateName]
+        {
+            get { return this.First(template => template.Name == strListTemplateName); }
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Web;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
@@ -16,17 +17,22 @@ namespace Microsoft.SharePoint
     /// <summary>Every instance is a handle on the same in-memory site collection data; Close and Dispose do nothing.</summary>
     public class SPSite : IDisposable
     {
+        private readonly string _path;
+        /// <summary>The saved list templates of the site collection (its list template gallery).</summary>
+        internal readonly List<SPListTemplate> Templates = new List<SPListTemplate>();
+
         internal SPSite(SPWebApplication app, string title)
         {
             ID = Guid.NewGuid();
             WebApplication = app;
             app.Add(this);
-            RootWeb = new SPWeb(this, title);
+            RootWeb = new SPWeb(this, title, "/");
         }
 
-        /// <summary>The content web application's site collection (the only one, at "/").</summary>
+        /// <summary>The content web application's site collection (the only one, at "/"); OpenWeb() gives the web holding the URL.</summary>
         public SPSite(string requestUrl) : this(SPWebService.ContentService.WebApplications[0].Sites[0])
         {
+            _path = requestUrl.Contains("://") ? Uri.UnescapeDataString(new Uri(requestUrl).AbsolutePath) : requestUrl;
         }
 
         public SPSite(Guid id) : this(Find(id))
@@ -38,6 +44,7 @@ namespace Microsoft.SharePoint
             ID = site.ID;
             WebApplication = site.WebApplication;
             RootWeb = site.RootWeb;
+            Templates = site.Templates;
         }
 
         private static SPSite Find(Guid id)
@@ -66,16 +73,26 @@ namespace Microsoft.SharePoint
 
         public SPWebApplication WebApplication { get; }
 
+        /// <summary>The root web and its sub-webs.</summary>
+        internal IEnumerable<SPWeb> AllWebs { get { return new[] { RootWeb }.Concat(RootWeb.Webs); } }
+
+        /// <summary>The deepest web holding the URL the site was opened with; the root web when none does.</summary>
         public SPWeb OpenWeb()
         {
-            return RootWeb;
+            return AllWebs.Where(web => _path != null && web.Holds(_path)).OrderBy(web => web.ServerRelativeUrl.Length).LastOrDefault() ?? RootWeb;
         }
 
         public SPWeb OpenWeb(Guid gWebId)
         {
-            if (gWebId != RootWeb.ID)
+            var found = AllWebs.FirstOrDefault(web => web.ID == gWebId);
+            if (found == null)
                 throw new FileNotFoundException("There is no web with the id " + gWebId + ".");
-            return RootWeb;
+            return found;
+        }
+
+        public SPListTemplateCollection GetCustomListTemplates(SPWeb web)
+        {
+            return new SPListTemplateCollection(Templates);
         }
 
         public void Close()
@@ -93,16 +110,18 @@ namespace Microsoft.SharePoint
     /// </summary>
     public class SPWeb : IDisposable
     {
-        private string _url = "/";
-        private string _movedUrl = "/";
+        private string _url;
+        private string _movedUrl;
         internal readonly List<SPList> ListData = new List<SPList>();
         internal readonly SPFolder RootFolder;
 
-        internal SPWeb(SPSite site, string title)
+        internal SPWeb(SPSite site, string title, string url)
         {
             Site = site;
             Title = title;
-            Lists = new SPListCollection(ListData);
+            _url = _movedUrl = url;
+            Lists = new SPListCollection(this, ListData);
+            Webs = new SPWebCollection(this);
             RootFolder = new SPFolder(this, null, "");
         }
 
@@ -121,6 +140,9 @@ namespace Microsoft.SharePoint
         public SPSite Site { get; }
 
         public SPListCollection Lists { get; }
+
+        /// <summary>The sub-webs (the stand-in finds those of the root web only).</summary>
+        public SPWebCollection Webs { get; }
 
         public SPPropertyBag Properties { get; } = new SPPropertyBag();
 
@@ -151,11 +173,10 @@ namespace Microsoft.SharePoint
         public object GetFileOrFolderObject(string strUrl)
         {
             var path = ServerRelative(strUrl);
-            var root = _url == "/" ? "" : _url;
-            if (!path.Equals(root, StringComparison.OrdinalIgnoreCase) && !path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
+            if (!Holds(path))
                 return null;
             object found = RootFolder;
-            foreach (var name in path.Substring(root.Length).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var name in path.Substring(_url.TrimEnd('/').Length).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var folder = found as SPFolder;
                 if (folder == null)
@@ -163,6 +184,13 @@ namespace Microsoft.SharePoint
                 found = (object)folder.SubFolders.Find(name) ?? folder.Files.Find(name);
             }
             return found;
+        }
+
+        /// <summary>True when the server-relative path is this web's URL or lies under it.</summary>
+        internal bool Holds(string path)
+        {
+            var root = _url.TrimEnd('/');
+            return path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         private string ServerRelative(string url)
@@ -187,6 +215,27 @@ namespace Microsoft.SharePoint
 
         public void Dispose()
         {
+        }
+    }
+
+    public sealed class SPWebCollection : ReadOnlyCollection<SPWeb>
+    {
+        private readonly SPWeb _parent;
+
+        internal SPWebCollection(SPWeb parent) : base(new List<SPWeb>())
+        {
+            _parent = parent;
+        }
+
+        /// <summary>Makes a sub-web at the URL relative to the parent web, e.g. "copy".</summary>
+        public SPWeb Add(string strWebUrl)
+        {
+            var url = SPUrlUtility.CombineUrl(_parent.ServerRelativeUrl, strWebUrl);
+            if (_parent.Site.AllWebs.Any(web => string.Equals(web.ServerRelativeUrl, url, StringComparison.OrdinalIgnoreCase)))
+                throw new SPException("The Web site address \"" + url + "\" is already in use.");
+            var added = new SPWeb(_parent.Site, strWebUrl, url);
+            Items.Add(added);
+            return added;
         }
     }
 
@@ -223,11 +272,11 @@ namespace Microsoft.SharePoint
 
     /// <summary>
     /// The context of the current request (null without one), kept in HttpContext.Items for the request.
-    /// Site is the content site collection and Web its root web. Host pages say what they show in the
-    /// query string: List=&lt;list id&gt; gives List; ID=&lt;item id&gt; gives ItemId and ListItem (that item,
-    /// read once per request); Mode=New|Edit|Display gives FormMode (Display when absent). With Mode=New and
-    /// no ID, ListItem is a new item, made once per request, that the page saves with ListItem.Update().
-    /// Code may also set FormMode, which then wins over the query string.
+    /// Site is the content site collection and Web the web holding List, else its root web. Host pages say
+    /// what they show in the query string: List=&lt;list id&gt; gives List (in any web); ID=&lt;item id&gt;
+    /// gives ItemId and ListItem (that item, read once per request); Mode=New|Edit|Display gives FormMode
+    /// (Display when absent). With Mode=New and no ID, ListItem is a new item, made once per request, that
+    /// the page saves with ListItem.Update(). Code may also set FormMode, which then wins over the query string.
     /// </summary>
     public sealed class SPContext
     {
@@ -255,14 +304,21 @@ namespace Microsoft.SharePoint
 
         public SPSite Site { get { return SPWebService.ContentService.WebApplications[0].Sites[0]; } }
 
-        public SPWeb Web { get { return Site.RootWeb; } }
+        public SPWeb Web
+        {
+            get
+            {
+                var list = List;
+                return list == null ? Site.RootWeb : list.ParentWeb;
+            }
+        }
 
         public SPList List
         {
             get
             {
                 var id = _context.Request.QueryString["List"];
-                return string.IsNullOrEmpty(id) ? null : Web.Lists[new Guid(id)];
+                return string.IsNullOrEmpty(id) ? null : Site.AllWebs.SelectMany(web => web.Lists).First(list => list.ID == new Guid(id));
             }
         }
 

@@ -21,7 +21,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         const string Handler = "/_layouts/Jaldevex.ImageUploadColumn/ImageUploadHandler.ashx";
         const string Stored = "^;#\\[curent_web\\]/?Lists/Pictures/UploadImages/[0-9a-f]{32}/";
         readonly SiteFixture _site;
-        string _list, _column;
+        internal string _list, _column;
 
         public PictureJobTests(SiteFixture site)
         {
@@ -31,7 +31,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         string Field { get { return "ctl00$PlaceHolderMain$Field_" + _column + "$"; } }
 
         /// <summary>Adds a column set up as in job 2, with changes (name, value, ...; a null value removes the field).</summary>
-        void AddColumn(params string[] changes)
+        internal void AddColumn(params string[] changes)
         {
             _list = SetupJobTests.ListId(SetupJobTests.ListView(_site, true));
             _column = "Pic" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -42,7 +42,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         }
 
         /// <summary>Saves a new item with the file in the column; answers the list view, or the form with its errors.</summary>
-        WebPage NewItem(string title, string fileName, byte[] file, string description = "")
+        internal WebPage NewItem(string title, string fileName, byte[] file, string description = "")
         {
             var form = _site.Get("/_layouts/listform.aspx?List=" + _list + "&Mode=New");
             var values = new Dictionary<string, string> { { "ctl00$PlaceHolderMain$TitleBox", title }, { Field + "ctl10", description } };
@@ -62,7 +62,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             return "/_layouts/listform.aspx?List=" + _list + "&ID=" + id + "&Mode=" + mode;
         }
 
-        static string Id(WebPage listView, string title)
+        internal static string Id(WebPage listView, string title)
         {
             return Regex.Match(listView.Html, "<td>(\\d+)</td><td>" + title + "</td>").Groups[1].Value;
         }
@@ -76,7 +76,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             return Regex.Matches(r, "<td>(.*?)</td>", RegexOptions.Singleline)[index].Groups[1].Value.Trim();
         }
 
-        string ListCell(string html, string title)
+        internal string ListCell(string html, string title)
         {
             return Cell(html, "items", "<td>\\d+</td><td>" + title + "</td>");
         }
@@ -87,7 +87,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             return WebUtility.HtmlDecode(Cell(_site.Get("/_layouts/savetmpl.aspx?List=" + _list).Html, "values", "<td>" + id + "</td>"));
         }
 
-        static string Href(string cell)
+        internal static string Href(string cell)
         {
             return Regex.Match(cell, "<a href=\"([^\"]+)\"").Groups[1].Value;
         }
@@ -105,7 +105,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             return answer.Content.ReadAsByteArrayAsync().Result;
         }
 
-        static byte[] Picture(int width, int height, ImageFormat format)
+        internal static byte[] Picture(int width, int height, ImageFormat format)
         {
             using (var bitmap = new Bitmap(width, height))
             using (var stream = new MemoryStream())
@@ -115,7 +115,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             }
         }
 
-        Size SizeAt(string url)
+        internal Size SizeAt(string url)
         {
             var answer = Fetch(url);
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);

@@ -1,5 +1,6 @@
 <%-- Stands in for SharePoint's own list view page and site actions: the items with each column's value, the item
-     forms, attachments, feature activation, columns, moving the site, saving as a template, the licence page.
+     forms, attachments, feature activation, columns, moving the site, saving as a template, the licence page, and the
+     files stored under the list's root folder.
      Forms post plain fields: activate, deleteItem=<id>, attach=<id> with the file attachment<id>,
      deleteField=<internal name>, move with newUrl. Each POST answers with a redirect back here. --%>
 <%@ Page Language="C#" MasterPageFile="~/_layouts/application.master" %>
@@ -7,6 +8,12 @@
     SPList list;
 
     IEnumerable<SPField> Columns { get { return list.Fields.Where(f => f.InternalName != "Title"); } }
+
+    /// <summary>Server-relative URLs of the files under the folder.</summary>
+    IEnumerable<string> Files(SPFolder folder)
+    {
+        return folder.Files.Select(f => f.ServerRelativeUrl).Concat(folder.SubFolders.SelectMany(sub => Files(sub)));
+    }
 
     string Form(SPListItem item, string mode)
     {
@@ -90,6 +97,7 @@
 </table>
 <p id="farmProperties">Farm properties:
 <% foreach (DictionaryEntry p in SPFarm.Local.Properties) { %> <%: p.Key %>=<%: p.Value %>;<% } %></p>
+<p id="files">Files: <%: string.Join(" ", Files(list.RootFolder)) %></p>
 <p id="receivers">Receivers: list <%: string.Join(", ", list.EventReceivers.Select(r => r.Type)) %>;
     web <%: string.Join(", ", list.ParentWeb.EventReceivers.Select(r => r.Type)) %>;
     ImageUpload_Lists=<%: list.ParentWeb.Properties["ImageUpload_Lists"] %></p>
