@@ -13,7 +13,7 @@ if [ "${1:-}" = "-d" ]; then background=1; shift; fi
 port=${1:-8080}
 
 need=""
-for p in mono-devel mono-fastcgi-server4 nginx-light libgdiplus; do
+for p in mono-devel mono-fastcgi-server4 nginx-light libgdiplus curl; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then
