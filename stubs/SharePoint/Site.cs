@@ -32,7 +32,7 @@ namespace Microsoft.SharePoint
         /// <summary>The content web application's site collection (the only one, at "/"); OpenWeb() gives the web holding the URL.</summary>
         public SPSite(string requestUrl) : this(SPWebService.ContentService.WebApplications[0].Sites[0])
         {
-            _path = requestUrl.Contains("://") ? Uri.UnescapeDataString(new Uri(requestUrl).AbsolutePath) : requestUrl;
+            _path = SPWeb.PathOf(requestUrl);
         }
 
         public SPSite(Guid id) : this(Find(id))
@@ -162,8 +162,7 @@ namespace Microsoft.SharePoint
             var path = ServerRelative(strUrl);
             foreach (var list in ListData)
             {
-                var root = list.RootFolder.ServerRelativeUrl;
-                if (path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase))
+                if (IsUnder(path, list.RootFolder.ServerRelativeUrl))
                     return list;
             }
             throw new FileNotFoundException("There is no list at " + strUrl + ".");
@@ -189,14 +188,24 @@ namespace Microsoft.SharePoint
         /// <summary>True when the server-relative path is this web's URL or lies under it.</summary>
         internal bool Holds(string path)
         {
-            var root = _url.TrimEnd('/');
+            return IsUnder(path, _url.TrimEnd('/'));
+        }
+
+        /// <summary>True when the path is the root (no trailing slash) or lies under it.</summary>
+        private static bool IsUnder(string path, string root)
+        {
             return path.Equals(root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The unescaped path of an absolute URL; any other URL as it is.</summary>
+        internal static string PathOf(string url)
+        {
+            return url.Contains("://") ? Uri.UnescapeDataString(new Uri(url).AbsolutePath) : url;
         }
 
         private string ServerRelative(string url)
         {
-            if (url.Contains("://"))
-                return Uri.UnescapeDataString(new Uri(url).AbsolutePath);
+            url = PathOf(url);
             return url.StartsWith("/") ? url : SPUrlUtility.CombineUrl(_url, url);
         }
 
