@@ -127,7 +127,6 @@ namespace Jaldevex.ImageUploadColumn
     private void BuildUploadOptionArea(HtmlTableCell cellUploadOption)
     {
       _radioPictureOPtions = new RadioButtonList();
-      cellUploadOption.Controls.Add(_radioPictureOPtions);
 
       // Every enum value from Current to UploadNew gets a radio item and needs a matching text in
       // UploadOptionTexts.
@@ -135,6 +134,9 @@ namespace Jaldevex.ImageUploadColumn
       {
         AddOption((EUploadOption)i);
       }
+      // The list joins the tree only after its items are added, so they are not kept in view
+      // state and come back on postback only from the loop above.
+      cellUploadOption.Controls.Add(_radioPictureOPtions);
     }
 
     protected override void CreateChildControls()
@@ -422,12 +424,16 @@ namespace Jaldevex.ImageUploadColumn
               break;
             case EUploadOption.UploadNew:
               // If the file is missing or rejected, the stored columns remain and the action
-              // column stays empty.
+              // column stays empty; with no stored picture either, the column is written empty.
               if (this.GetIsUploadFileAllowed())
               {
                 colsValue[0] = _upload.UniqueID;
                 colsValue[1] = _txtDescription.Text;
                 colsValue[2] = "upload";
+              }
+              else if (string.IsNullOrEmpty(colsValue[0]))
+              {
+                colsValue = null;
               }
               break;
           }

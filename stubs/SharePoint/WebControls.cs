@@ -1,5 +1,6 @@
 // Stands in for SharePoint 2010's object model: the WebControls base classes and helpers the column
 // uses (field control, form section, validator, script registration, field editor, layouts page).
+// BaseFieldControl also covers a Mono gap: see DisableItems.
 using System;
 using System.Collections.Generic;
 using System.Web;
@@ -80,6 +81,24 @@ namespace Microsoft.SharePoint.WebControls
             output.Write(Field.GetFieldValueAsHtml(ItemFieldValue));
         }
 
+        /// <summary>
+        /// Not SharePoint: covers a Mono gap. Mono's RadioButtonList renders every item enabled (only the
+        /// list's own Enabled counts); .NET renders an item whose Enabled is false disabled. Mono copies an
+        /// item's attributes onto its input, so such items get disabled="disabled" here.
+        /// </summary>
+        static void DisableItems(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                var list = child as RadioButtonList;
+                if (list != null)
+                    foreach (ListItem item in list.Items)
+                        if (!item.Enabled)
+                            item.Attributes["disabled"] = "disabled";
+                DisableItems(child);
+            }
+        }
+
         protected override void Render(HtmlTextWriter output)
         {
             if (ControlMode == SPControlMode.Display)
@@ -87,6 +106,7 @@ namespace Microsoft.SharePoint.WebControls
                 RenderFieldForDisplay(output);
                 return;
             }
+            DisableItems(this);
             RenderChildren(output);
             if (!IsValid)
                 output.Write("<br/><span class=\"ms-formvalidation\">" + SPHttpUtility.HtmlEncode(ErrorMessage) + "</span>");

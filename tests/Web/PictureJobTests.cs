@@ -164,12 +164,45 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             {
                 var page = NewItem("Refused" + _column, fileName, new byte[] { 1 });
                 Assert.Contains("<span class=\"ms-formvalidation\">" + message + "</span>", page.Html);
+                Assert.Equal(new[] { "0", "1", "2" }, Options(page.Html, false));
             }
             finally
             {
                 // A required column left behind would refuse every other test's new items.
                 _site.Submit(SetupJobTests.ListView(_site, false), null, new Dictionary<string, string> { { "deleteField", _column } });
             }
+        }
+
+        /// <summary>The values of the column's picture options, all or only those rendered enabled.</summary>
+        string[] Options(string html, bool enabledOnly)
+        {
+            return Regex.Matches(html, "<input[^>]*name=\"" + Regex.Escape(Field + "ctl11") + "\"[^>]*>").Cast<Match>()
+                .Where(m => !enabledOnly || !m.Value.Contains("disabled")).Select(m => Regex.Match(m.Value, "value=\"(\\d)\"").Groups[1].Value).ToArray();
+        }
+
+        [Fact]
+        public void OptionsWithNothingToKeepOrThatARequiredColumnForbidsAreDisabled()
+        {
+            AddColumn("ctl00$PlaceHolderMain$Required", "Yes");
+            try
+            {
+                Assert.Equal(new[] { "2" }, Options(_site.Get("/_layouts/listform.aspx?List=" + _list + "&Mode=New").Html, true));
+                var title = "Required" + _column;
+                var id = Id(NewItem(title, "harbour.jpg", Picture(40, 30, ImageFormat.Jpeg)), title);
+                Assert.Equal(new[] { "0", "2" }, Options(_site.Get(ItemForm(id, "Edit")).Html, true));
+            }
+            finally
+            {
+                _site.Submit(SetupJobTests.ListView(_site, false), null, new Dictionary<string, string> { { "deleteField", _column } });
+            }
+        }
+
+        [Fact]
+        public void ColumnLeftEmptyShowsNothing()
+        {
+            AddColumn();
+            var title = "Empty" + _column;
+            Assert.Equal("", ListCell(NewItem(title, null, null).Html, title));
         }
 
         [Fact]
@@ -181,6 +214,8 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             var first = Href(ListCell(_site.Get("/_layouts/listview.aspx?List=" + _list).Html, title));
 
             Edit(id, "0", "Harbour at dusk");
+            Assert.Matches(Stored + "harbour\\.jpg;#Harbour at dusk;#", Value(id));
+            Edit(id, "2");
             Assert.Matches(Stored + "harbour\\.jpg;#Harbour at dusk;#", Value(id));
             Assert.Equal(HttpStatusCode.OK, Fetch(first).StatusCode);
 
