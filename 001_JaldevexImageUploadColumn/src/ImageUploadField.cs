@@ -282,7 +282,7 @@ namespace Jaldevex.ImageUploadColumn
                                             // Specified and Limited sizes both serve the picture
                                             // through the handler, which receives the field name
                                             // so it can read this field's size settings.
-                                            imageUrl = string.Format("/_layouts/Jaldevex.ImageUploadColumn/ImageUploadHandler.ashx?ImageUrl={0}&FieldName={1}", SPHttpUtility.HtmlUrlAttributeEncode(url), InternalName);
+                                            imageUrl = string.Format("/_layouts/Jaldevex.ImageUploadColumn/ImageUploadHandler.ashx?ImageUrl={0}&FieldName={1}", SPHttpUtility.UrlKeyValueEncode(url), InternalName);
 
                                             var imageWidth = ImageWidth;
                                             var imageHeight = ImageHeight;

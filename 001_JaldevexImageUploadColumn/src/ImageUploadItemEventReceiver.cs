@@ -180,7 +180,7 @@ namespace Jaldevex.ImageUploadColumn
                 }
             });
 
-            base.ItemAdding(properties);
+            base.ItemUpdating(properties);
         }
 
         /// <summary>

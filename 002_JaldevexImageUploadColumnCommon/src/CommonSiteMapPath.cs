@@ -77,8 +77,9 @@ namespace Jaldevex.ImageUploadColumnCommon
             this.CreateItem(SiteMapNodeItemType.Parent, list.Title, list.DefaultViewUrl);
             this.CreateSeparator();
             // The list ID is URL-encoded as a query value, and the link is rooted at the parent
-            // web's server-relative URL, so it resolves from any subsite.
-            string currentPageURL = string.Format("{0}/_layouts/listedit.aspx?List={1}", list.ParentWeb.ServerRelativeUrl, SPHttpUtility.UrlKeyValueEncode(list.ID));
+            // web's server-relative URL (its trailing slash dropped, so the root web "/" gives no
+            // "//"), so it resolves from any subsite.
+            string currentPageURL = string.Format("{0}/_layouts/listedit.aspx?List={1}", list.ParentWeb.ServerRelativeUrl.TrimEnd('/'), SPHttpUtility.UrlKeyValueEncode(list.ID));
             this.CreateItem(SiteMapNodeItemType.Parent, ResourceUtility.GetResourceString("lstsetng_settings"), currentPageURL);
 
             // With an empty page title the trail ends at the settings link, and no trailing

@@ -132,7 +132,10 @@ namespace Jaldevex.ImageUploadColumnCommon
                     // The button starts disabled until a column is chosen, and the onchange script
                     // keeps it matched on the client. The click handler checks the index again on
                     // the server.
-                    this._btnConvert.Attributes["disabled"] = 0 < this._columns.SelectedIndex ? "" : "disabled";
+                    if (0 < this._columns.SelectedIndex)
+                        this._btnConvert.Attributes.Remove("disabled");
+                    else
+                        this._btnConvert.Attributes["disabled"] = "disabled";
                     this._columns.Attributes["onchange"] = string.Format("document.getElementById('{0}').disabled = ( 0 < this.selectedIndex ) ? '' : 'disabled';", this._btnConvert.ClientID);
                 }
             });

@@ -63,12 +63,13 @@ namespace Jaldevex.ImageUploadColumnCommon
             // registered.
             bool flag = this.RemoveModifications(app);
             bool flag2 = this.AddModifications(app);
-            // ApplyWebConfigModifications and Update run only when the collection changed, which
-            // avoids needless rewrites across the farm.
+            // Update and ApplyWebConfigModifications run only when the collection changed, which
+            // avoids needless rewrites across the farm. Update saves the changed collection first,
+            // since the farm-wide apply writes what is saved.
             if (flag || flag2)
             {
-                ((SPWebService)app.Parent).ApplyWebConfigModifications();
                 app.Update();
+                ((SPWebService)app.Parent).ApplyWebConfigModifications();
             }
             bool hasError = false;
             if (0 < this._insertBeforeModifications.Count || 0 < this._forceRemoveModifications.Count)

@@ -168,10 +168,10 @@ namespace Microsoft.SharePoint.Administration
         }
 
         /// <summary>
-        /// Writes each web application's modifications into the web.config in each of its IIS settings
-        /// folders: an EnsureChildNode adds Value under Path unless Path already has a child matching
-        /// Name; the nodes of modifications removed since the last apply are removed. Other types are
-        /// not applied.
+        /// Writes each web application's modifications, as its last Update saved them, into the
+        /// web.config in each of its IIS settings folders: an EnsureChildNode adds Value under Path
+        /// unless Path already has a child matching Name; the nodes of modifications removed since
+        /// the last apply are removed. Other types are not applied.
         /// </summary>
         public void ApplyWebConfigModifications()
         {
@@ -190,12 +190,12 @@ namespace Microsoft.SharePoint.Administration
                     foreach (var mod in applied)
                     {
                         var parent = doc.SelectSingleNode(mod.Path);
-                        var node = parent == null || app.WebConfigModifications.Contains(mod) ? null : parent.SelectSingleNode(mod.Name);
+                        var node = parent == null || app.SavedModifications.Contains(mod) ? null : parent.SelectSingleNode(mod.Name);
                         if (node != null)
                             parent.RemoveChild(node);
                     }
                     applied.Clear();
-                    foreach (var mod in app.WebConfigModifications)
+                    foreach (var mod in app.SavedModifications)
                     {
                         if (mod.Type != SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode)
                             continue;
@@ -263,6 +263,14 @@ namespace Microsoft.SharePoint.Administration
         }
 
         public Collection<SPWebConfigModification> WebConfigModifications { get; } = new Collection<SPWebConfigModification>();
+
+        /// <summary>WebConfigModifications as the last Update saved them: what ApplyWebConfigModifications writes.</summary>
+        internal List<SPWebConfigModification> SavedModifications = new List<SPWebConfigModification>();
+
+        public override void Update()
+        {
+            SavedModifications = new List<SPWebConfigModification>(WebConfigModifications);
+        }
 
         public Dictionary<SPUrlZone, SPIisSettings> IisSettings { get; }
 

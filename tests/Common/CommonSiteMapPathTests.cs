@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
@@ -44,7 +45,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Common
             }
         }
 
-        /// <summary>Runs in the ASP.NET domain: the list "Pictures", its default view URL and the trail's HTML.</summary>
+        /// <summary>Runs in the ASP.NET domain: the list "Pictures", its default view URL, the trail's HTML and the settings node's URL.</summary>
         public sealed class Renderer : MarshalByRefObject
         {
             public AppDomain Domain { get { return AppDomain.CurrentDomain; } }
@@ -59,7 +60,8 @@ namespace Jaldevex.ImageUploadColumn.Tests.Common
                     new Page().Controls.Add(path);
                     var html = new StringWriter();
                     path.RenderControl(new HtmlTextWriter(html));
-                    return new[] { SPHttpUtility.UrlKeyValueEncode(list.ID), list.DefaultViewUrl, html.ToString() };
+                    var settings = path.Controls.OfType<CommonSiteMapPath.SiteMapPathNode>().First(node => node.Title == "List Settings");
+                    return new[] { SPHttpUtility.UrlKeyValueEncode(list.ID), list.DefaultViewUrl, html.ToString(), settings.Url };
                 }
                 finally
                 {
@@ -87,6 +89,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Common
             Assert.Contains("<span><a href=\"" + r[1] + "\" style=\"text-decoration:none;\">Pictures</a></span><span> &gt; </span>"
                 + "<span><a href=\"/_layouts/listedit.aspx?List=" + r[0] + "\" style=\"text-decoration:none;\">List Settings</a></span>"
                 + "<span> &gt; </span><span>Columns &lt;b&gt;</span>", r[2]);
+            Assert.Equal("/_layouts/listedit.aspx?List=" + r[0], r[3]);
         }
 
         [Fact]

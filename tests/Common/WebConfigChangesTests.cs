@@ -28,6 +28,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Common
         public void Dispose()
         {
             _app.WebConfigModifications.Clear();
+            _app.Update();
             _app.IisSettings.Remove(SPUrlZone.Intranet);
             _app.IisSettings[SPUrlZone.Default].Path = _root;
             _folders.ForEach(dir => Directory.Delete(dir, true));

@@ -70,7 +70,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Rules
             field.ImageSizeType = ImageSizeType.Specified;
             field.ImageWidth = 300;
             var html = field.GetFieldValueAsHtml(Value);
-            Assert.Contains("src=\"/_layouts/Jaldevex.ImageUploadColumn/ImageUploadHandler.ashx?ImageUrl=/Lists/Pictures/UploadImages/0a1b/harbour.jpg&amp;FieldName=", html);
+            Assert.Contains("src=\"/_layouts/Jaldevex.ImageUploadColumn/ImageUploadHandler.ashx?ImageUrl=%2fLists%2fPictures%2fUploadImages%2f0a1b%2fharbour.jpg&amp;FieldName=", html);
             Assert.Contains("style='width:300px;'", html);
             Assert.DoesNotContain("onload", html);
         }

@@ -252,7 +252,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
             var listView = NewItem(title, "harbour.tif", Picture(400, 300, ImageFormat.Tiff), "Harbour");
             var cell = ListCell(listView.Html, title);
             var url = Href(cell);
-            Assert.Equal("<a href=\"" + url + "\" title='Harbour' ><img src=\"" + Handler + "?ImageUrl=" + url + "&amp;FieldName=" + _column
+            Assert.Equal("<a href=\"" + url + "\" title='Harbour' ><img src=\"" + Handler + "?ImageUrl=" + SPHttpUtility.UrlKeyValueEncode(url) + "&amp;FieldName=" + _column
                 + "\" border='0' alt=\"Harbour\" title=\"Harbour\" onload=\"ImageUpload_UpdateImage( this, '200','150');\"  style='width:1px;height:1px;'/></a>", cell);
             Assert.Contains("<script type=\"text/javascript\" src=\"/_layouts/Jaldevex.ImageUploadColumn/imageupload.js\">", listView.Html);
             foreach (var agent in new[] { "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.0)", "Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1)", "Mozilla/5.0 (X11; Linux x86_64; rv:115.0) Gecko/20100101 Firefox/115.0" })

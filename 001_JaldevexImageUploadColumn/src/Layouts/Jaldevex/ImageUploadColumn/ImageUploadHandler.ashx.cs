@@ -58,11 +58,11 @@ namespace Jaldevex.ImageUploadColumn.Layouts.Jaldevex.ImageUploadColumn
                                             // Policy
                                             HttpCachePolicy cachePolicy = response.Cache;
                                             cachePolicy.SetCacheability(HttpCacheability.Public);
-                                            // The cached copy is keyed on these three query values
-                                            // only, so FieldName does not vary the cache; two
-                                            // fields with different limits on one image URL share
-                                            // an entry.
+                                            // The cached copy is keyed on these query values, so
+                                            // two fields with different limits on one image URL
+                                            // keep an entry each.
                                             cachePolicy.VaryByParams["ImageUrl"] = true;
+                                            cachePolicy.VaryByParams["FieldName"] = true;
                                             cachePolicy.VaryByParams["ImageWidth"] = true;
                                             cachePolicy.VaryByParams["ImageHeight"] = true;
                                             cachePolicy.SetOmitVaryStar(true);
