@@ -111,7 +111,6 @@ namespace Jaldevex.ImageUploadColumnCommon
                 Url = url,
             };
 
-            PathDirection direction = this.PathDirection;
             // The template or default child controls are added before the node joins the Controls
             // collection.
             this.InitializeItem(item);

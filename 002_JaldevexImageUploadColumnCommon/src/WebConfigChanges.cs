@@ -61,20 +61,19 @@ namespace Jaldevex.ImageUploadColumnCommon
         {
             // Removals run before additions, so a modification that is in both lists ends up
             // registered.
-            bool flag = this.RemoveModifications(app);
-            bool flag2 = this.AddModifications(app);
+            bool removed = this.RemoveModifications(app);
+            bool added = this.AddModifications(app);
             // Update and ApplyWebConfigModifications run only when the collection changed, which
             // avoids needless rewrites across the farm. Update saves the changed collection first,
             // since the farm-wide apply writes what is saved.
-            if (flag || flag2)
+            if (removed || added)
             {
                 app.Update();
                 ((SPWebService)app.Parent).ApplyWebConfigModifications();
             }
-            bool hasError = false;
+            bool inserted = false;
             if (0 < this._insertBeforeModifications.Count || 0 < this._forceRemoveModifications.Count)
             {
-                Guid empty = SPServer.Local.Id;
                 string strErrorMessage = string.Empty;
                 // Direct XML edits touch only the web.config files for this app's IIS settings
                 // that exist on the local server.
@@ -94,11 +93,10 @@ namespace Jaldevex.ImageUploadColumnCommon
                         docWebConfig.Load(filePath);
                         bool modified = this.ForceRemoveModifications(docWebConfig);
                         string insertErrorMessage;
-                        // hasError is true when an insert succeeded, and it is what triggers the
-                        // save below. Insert failures come back as messages, not as this flag.
-                        hasError = InsertModificationsBefore(docWebConfig, filePath, out insertErrorMessage);
+                        // Insert failures come back as messages, not as this flag.
+                        inserted = InsertModificationsBefore(docWebConfig, filePath, out insertErrorMessage);
                         strErrorMessage += insertErrorMessage;
-                        if (modified || hasError)
+                        if (modified || inserted)
                         {
                             try
                             {
@@ -134,10 +132,10 @@ namespace Jaldevex.ImageUploadColumnCommon
                 XmlNode xmlNode = docWebConfig.SelectSingleNode(modification.Path);
                 if (xmlNode != null)
                 {
-                    XmlNode xmlNode2 = xmlNode.SelectSingleNode(modification.Name);
-                    if (xmlNode2 != null)
+                    XmlNode childNode = xmlNode.SelectSingleNode(modification.Name);
+                    if (childNode != null)
                     {
-                        xmlNode.RemoveChild(xmlNode2);
+                        xmlNode.RemoveChild(childNode);
                         result = true;
                     }
                 }
@@ -191,11 +189,11 @@ namespace Jaldevex.ImageUploadColumnCommon
             {
                 // An existing node that matches Name is removed first, so repeated runs replace
                 // the node instead of duplicating it.
-                XmlNode xmlNode2 = xmlNode.SelectSingleNode(modification.Name);
-                if (xmlNode2 != null)
+                XmlNode existingNode = xmlNode.SelectSingleNode(modification.Name);
+                if (existingNode != null)
                 {
                     // すでにあったら消す。
-                    xmlNode.RemoveChild(xmlNode2);
+                    xmlNode.RemoveChild(existingNode);
                 }
                 string xmlBefore = "";
                 string xmlAfter = "";
