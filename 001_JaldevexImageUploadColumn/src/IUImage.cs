@@ -23,9 +23,9 @@ namespace Jaldevex.ImageUploadColumn {
     }
 
     internal ImageCodecInfo FindEncoder(ImageFormat format) {
-      ImageCodecInfo[] arrEncorders = ImageCodecInfo.GetImageEncoders();
-      for (int i = 0; i < arrEncorders.Length; i++) {
-        ImageCodecInfo current = arrEncorders[i];
+      ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
+      for (int i = 0; i < encoders.Length; i++) {
+        ImageCodecInfo current = encoders[i];
         if (current.FormatID.Equals(format.Guid)) {
           return current;
         }
@@ -63,10 +63,10 @@ namespace Jaldevex.ImageUploadColumn {
         _image = originalImage.GetThumbnailImage(size.Width, size.Height, new Image.GetThumbnailImageAbort(ThumbnailCallback), IntPtr.Zero);
       } else {
         Bitmap outputImage = new Bitmap(originalImage, size.Width, size.Height);
-        using (Graphics grr = Graphics.FromImage(outputImage)) {
-          grr.InterpolationMode =
+        using (Graphics graphics = Graphics.FromImage(outputImage)) {
+          graphics.InterpolationMode =
                   System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-          grr.DrawImage(originalImage, 0, 0, size.Width, size.Height);
+          graphics.DrawImage(originalImage, 0, 0, size.Width, size.Height);
         }
         _image = outputImage;
       }

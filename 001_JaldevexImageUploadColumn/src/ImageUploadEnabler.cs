@@ -69,7 +69,6 @@ namespace Jaldevex.ImageUploadColumn
 		private static void DoAddOrDeleteImage(SPList list, SPListItem item
 			, bool add, HandlerAddOrDeleteImage secureCode)
 		{
-			SPUser user = list.ParentWeb.CurrentUser;
 			SPBasePermissions permission = (add ? SPBasePermissions.AddListItems : SPBasePermissions.DeleteListItems);
 			if (list.DoesUserHavePermissions(permission) 
 				|| (item != null && item.DoesUserHavePermissions(SPBasePermissions.EditListItems)))
@@ -123,7 +122,6 @@ namespace Jaldevex.ImageUploadColumn
 		public static SPFile GetUploadedFile(SPList list, string url)
 		{
 			SPFile file = null;
-			SPWeb web = list.ParentWeb;
 			if (list.DoesUserHavePermissions(SPBasePermissions.ViewListItems)) 
 			{
 				SecurityUtility.RunWithElevatedPrivileges(list,
@@ -169,11 +167,11 @@ namespace Jaldevex.ImageUploadColumn
 			if (!string.IsNullOrEmpty(url))
 			{
 				char[] delimiter = { '\\', '/' };
-				string[] handicaps_seat = url.Split(delimiter);
-				if (3 < handicaps_seat.Length 
-					&& UPLOAD_UploadFolderName.Equals(handicaps_seat[handicaps_seat.Length - 3], StringComparison.InvariantCultureIgnoreCase))
+				string[] segments = url.Split(delimiter);
+				if (3 < segments.Length 
+					&& UPLOAD_UploadFolderName.Equals(segments[segments.Length - 3], StringComparison.InvariantCultureIgnoreCase))
 				{
-					result = handicaps_seat[handicaps_seat.Length - 2];
+					result = segments[segments.Length - 2];
 				}
 			}
 

@@ -125,8 +125,8 @@ namespace Jaldevex.ImageUploadColumn
                 {
                     // Receivers registered by another build of this assembly differ in full name
                     // but share the simple name, so they are removed too.
-                    var hisAssemblyName = new AssemblyName(receiver.Assembly);
-                    if (assemblyName.Name == hisAssemblyName.Name)
+                    var receiverAssemblyName = new AssemblyName(receiver.Assembly);
+                    if (assemblyName.Name == receiverAssemblyName.Name)
                         receiver.Delete();
                 }
             }
@@ -540,7 +540,7 @@ namespace Jaldevex.ImageUploadColumn
                     var list = ParentList;
                     if (null != list)
                     {
-                        var fields = Utility.GetFiledsByType<ImageUploadField>(list.Fields);
+                        var fields = Utility.GetFieldsByType<ImageUploadField>(list.Fields);
                         // When other columns of this type remain, only this column's pictures are
                         // deleted; the receivers and the shared upload folder stay for them.
                         if (1 < fields.Count)
@@ -707,12 +707,12 @@ namespace Jaldevex.ImageUploadColumn
                     _helper.RegisterFieldProperty(PROPERTY_AcceptableFileExtensions, false);
 
                     // The boolean marks whether the property is shown in the field settings; the
-                    // list-view size type defaults to 0 and the item-form size type to 3.
-                    _helper.RegisterFieldProperty(PROPERTY_ImageSizeType, true, 0);
+                    // size types are registered with integer defaults.
+                    _helper.RegisterFieldProperty(PROPERTY_ImageSizeType, true, (int)PROPERTY_ImageSizeType_Default);
                     _helper.RegisterFieldProperty(PROPERTY_ImageWidth, true, PROPERTY_ImageWidth_Default);
                     _helper.RegisterFieldProperty(PROPERTY_ImageHeight, true, PROPERTY_ImageHeight_Default);
 
-                    _helper.RegisterFieldProperty(PROPERTY_ImageSizeTypeInItemForm, false, 3);
+                    _helper.RegisterFieldProperty(PROPERTY_ImageSizeTypeInItemForm, false, (int)PROPERTY_ImageSizeTypeInItemForm_Default);
                     _helper.RegisterFieldProperty(PROPERTY_ImageWidthInItemForm, false, PROPERTY_ImageWidth_Default);
                     _helper.RegisterFieldProperty(PROPERTY_ImageHeightInItemForm, false, PROPERTY_ImageHeight_Default);
 
@@ -856,7 +856,7 @@ namespace Jaldevex.ImageUploadColumn
             }
         }
 
-        public bool UseFileUploadingExtenionsFilter
+        public bool UseFileUploadingExtensionsFilter
         {
             get
             {

@@ -22,7 +22,7 @@ namespace Jaldevex.ImageUploadColumn
     private HtmlTableCell _cellDescription;
     private HtmlTableCell _cellUpload;
     private HtmlImage _imagePreview;
-    private RadioButtonList _radioPictureOPtions;
+    private RadioButtonList _radioPictureOptions;
     private TextBox _txtDescription;
     private FileUpload _upload;
     private object _value;
@@ -59,7 +59,7 @@ namespace Jaldevex.ImageUploadColumn
       item.Selected =
            (isImageEmpty && uploadOption == EUploadOption.UploadNew) ||
            (!isImageEmpty && uploadOption == EUploadOption.Current);
-      _radioPictureOPtions.Items.Add(item);
+      _radioPictureOptions.Items.Add(item);
       // The client handler gets the option and both cell ids. OnPreRender applies the same
       // show/hide rules on the server, so the two must agree.
       item.Attributes["onclick"] = string.Format(
@@ -126,7 +126,7 @@ namespace Jaldevex.ImageUploadColumn
 
     private void BuildUploadOptionArea(HtmlTableCell cellUploadOption)
     {
-      _radioPictureOPtions = new RadioButtonList();
+      _radioPictureOptions = new RadioButtonList();
 
       // Every enum value from Current to UploadNew gets a radio item and needs a matching text in
       // UploadOptionTexts.
@@ -136,7 +136,7 @@ namespace Jaldevex.ImageUploadColumn
       }
       // The list joins the tree only after its items are added, so they are not kept in view
       // state and come back on postback only from the loop above.
-      cellUploadOption.Controls.Add(_radioPictureOPtions);
+      cellUploadOption.Controls.Add(_radioPictureOptions);
     }
 
     protected override void CreateChildControls()
@@ -304,10 +304,10 @@ namespace Jaldevex.ImageUploadColumn
           int deleteValue = (int)EUploadOption.Delete;
           // The description row is hidden only for Delete, and the upload row is shown only for
           // UploadNew.
-          bool isDescriptionVisible = !deleteValue.ToString().Equals(_radioPictureOPtions.SelectedValue);
+          bool isDescriptionVisible = !deleteValue.ToString().Equals(_radioPictureOptions.SelectedValue);
 
-          int upploadValue = (int)EUploadOption.UploadNew;
-          bool isUploadSelected = upploadValue.ToString().Equals(_radioPictureOPtions.SelectedValue);
+          int uploadValue = (int)EUploadOption.UploadNew;
+          bool isUploadSelected = uploadValue.ToString().Equals(_radioPictureOptions.SelectedValue);
 
           _cellUpload.Style[HtmlTextWriterStyle.Display] = isUploadSelected ? "" : "none";
           _cellDescription.Style[HtmlTextWriterStyle.Display] = isDescriptionVisible ? "" : "none";
@@ -392,7 +392,7 @@ namespace Jaldevex.ImageUploadColumn
     public override void UpdateFieldValueInItem()
     {
       TryCatch.Run(() => {
-        string uploadOption = _radioPictureOPtions.SelectedValue;
+        string uploadOption = _radioPictureOptions.SelectedValue;
         if (!string.IsNullOrEmpty(uploadOption))
         {
           EUploadOption selection = (EUploadOption)int.Parse(uploadOption, System.Globalization.CultureInfo.InvariantCulture);

@@ -103,17 +103,17 @@ namespace Jaldevex.ImageUploadColumn
                 if (listItem != null)
                 {
                     bool isChanged = false;
-                    List<ImageUploadField> fieldsByType = Utility.GetFiledsByType<ImageUploadField>(listItem.Fields);
+                    List<ImageUploadField> fieldsByType = Utility.GetFieldsByType<ImageUploadField>(listItem.Fields);
                     for (int i = 0; i < fieldsByType.Count; i++)
                     {
                         ImageUploadField field = fieldsByType[i];
-                        ImageUploadField.ImageUrlValue objInFile = listItem[field.Id] as ImageUploadField.ImageUrlValue;
+                        ImageUploadField.ImageUrlValue imageValue = listItem[field.Id] as ImageUploadField.ImageUrlValue;
                         // Only values with internal data are checked; an attachment with the same
                         // file name as the column's picture is removed so the picture is not kept
                         // twice.
-                        if (objInFile != null && !string.IsNullOrEmpty(objInFile.InternalData))
+                        if (imageValue != null && !string.IsNullOrEmpty(imageValue.InternalData))
                         {
-                            string fileName = Utility.Url.GetFileNameFromURL(objInFile.Url);
+                            string fileName = Utility.Url.GetFileNameFromURL(imageValue.Url);
                             if (Utility.GetIsAttachmentExists(listItem, fileName))
                             {
                                 listItem.Attachments.Delete(fileName);
@@ -148,7 +148,7 @@ namespace Jaldevex.ImageUploadColumn
                     this.DisableEventFiring();
                     TryCatch.RunWithoutException(delegate
                     {
-                        List<ImageUploadField> fieldsByType = Utility.GetFiledsByType<ImageUploadField>(item.Fields);
+                        List<ImageUploadField> fieldsByType = Utility.GetFieldsByType<ImageUploadField>(item.Fields);
                         for (int i = 0; i < fieldsByType.Count; i++)
                         {
                             ImageUploadField field = fieldsByType[i];
@@ -238,7 +238,7 @@ namespace Jaldevex.ImageUploadColumn
                             return;                        
                     }
 
-                    SecurityUtility.RunWithElevatedPrivilegesOnList securityUtility = null;
+                    SecurityUtility.RunWithElevatedPrivilegesOnList elevatedUpload = null;
                     SPUser currentWebUser = list.ParentWeb.CurrentUser;
                     bool allowAddListItem = list.DoesUserHavePermissions(currentWebUser, SPBasePermissions.AddListItems);
                     bool allowUpdateListItem = list.DoesUserHavePermissions(currentWebUser, SPBasePermissions.EditListItems);
@@ -249,10 +249,10 @@ namespace Jaldevex.ImageUploadColumn
                     // upload runs elevated in that case only.
                     if (allowUpdateListItem && !allowAddListItem)
                     {
-                        securityUtility = securityUtility ?? new SecurityUtility.RunWithElevatedPrivilegesOnList(
+                        elevatedUpload = elevatedUpload ?? new SecurityUtility.RunWithElevatedPrivilegesOnList(
                             _list => newValue = Upload(_list, field, itemId, isNewItem, multiValue)
                             );
-                        SecurityUtility.RunWithElevatedPrivileges(list, securityUtility);
+                        SecurityUtility.RunWithElevatedPrivileges(list, elevatedUpload);
                     }
                     else
                     {                        
@@ -266,7 +266,7 @@ namespace Jaldevex.ImageUploadColumn
 
         private void RefreshUploadImages(SPList list, SPItemEventProperties properties, bool isNewItem)
         {
-            List<ImageUploadField> fieldsByType = Utility.GetFiledsByType<ImageUploadField>(list.Fields);
+            List<ImageUploadField> fieldsByType = Utility.GetFieldsByType<ImageUploadField>(list.Fields);
             for (int i = 0; i < fieldsByType.Count; i++)
             {
                 ImageUploadField field = fieldsByType[i];
@@ -303,7 +303,7 @@ namespace Jaldevex.ImageUploadColumn
             if (null == uploadedSPFile)
                 return null;
 
-            string newValue1 = Utility.Url.CombineUrl(list.ParentWeb.ServerRelativeUrl, uploadedSPFile.Url);
+            string fileUrl = Utility.Url.CombineUrl(list.ParentWeb.ServerRelativeUrl, uploadedSPFile.Url);
 
             bool isPicture = false;
             using (System.IO.Stream fileStream = uploadedSPFile.OpenBinaryStream())
@@ -323,7 +323,7 @@ namespace Jaldevex.ImageUploadColumn
                 if (isPicture)
                 {
                     // Resizing is skipped when the column keeps the default size.
-                    if (field.ImageSizeType != Jaldevex.ImageUploadColumn.ImageSizeType.Default)
+                    if (field.ImageSizeType != ImageSizeType.Default)
                     {
                         ImageResizer.EnsureThumbnail(image, uploadedSPFile, field, list.ParentWeb);
                     }
@@ -334,7 +334,7 @@ namespace Jaldevex.ImageUploadColumn
 
             // Create multi column value
             SPFieldMultiColumnValue newValue = new SPFieldMultiColumnValue(4);
-            newValue[0] = newValue1;
+            newValue[0] = fileUrl;
             newValue[1] = multiValue[1];
 
             // The marker is set only when the list accepts attachments.
@@ -345,7 +345,7 @@ namespace Jaldevex.ImageUploadColumn
 
             newValue[3] = isPicture
                 ? ""
-                : ImageUploadEnabler.GetIconFileName(list.ParentWeb, newValue1, IconSize.Size32);
+                : ImageUploadEnabler.GetIconFileName(list.ParentWeb, fileUrl, IconSize.Size32);
 
             return newValue;
         }

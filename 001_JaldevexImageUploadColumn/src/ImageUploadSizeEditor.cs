@@ -282,7 +282,7 @@ _spBodyOnLoadFunctionNames.push( 'ImageUpload_OnBodyLoad{3}' );
         /// </summary>
         /// <param name="source">The source.</param>
         /// <param name="args">The <see cref="System.Web.UI.WebControls.ServerValidateEventArgs"/> instance containing the event data.</param>
-        private void ValdiateInputInteger(object source, ServerValidateEventArgs args, ImageSizeType sizeTypeValidator)
+        private void ValidateInputInteger(object source, ServerValidateEventArgs args, ImageSizeType sizeTypeValidator)
         {
             if (source == null)
                 throw new ArgumentNullException("source");
@@ -329,7 +329,7 @@ _spBodyOnLoadFunctionNames.push( 'ImageUpload_OnBodyLoad{3}' );
             TryCatch.Run(
                 delegate()
                 {
-                    ValdiateInputInteger(source, args, ImageSizeType.Limited);
+                    ValidateInputInteger(source, args, ImageSizeType.Limited);
                 });
         }
 
@@ -343,7 +343,7 @@ _spBodyOnLoadFunctionNames.push( 'ImageUpload_OnBodyLoad{3}' );
             TryCatch.Run(
                 delegate()
                 {
-                    ValdiateInputInteger(source, args, ImageSizeType.Specified);
+                    ValidateInputInteger(source, args, ImageSizeType.Specified);
                 });
         }
 

@@ -54,7 +54,7 @@ namespace Jaldevex.ImageUploadColumn {
     /// runs elevated with AllowUnsafeUpdates set, so that writes from a GET request succeed.
     /// </summary>
     internal static void EnsureAddEventReceiver(SPWeb web, bool addUnsafeUpdates, SPList listImageUpload) {
-      SecurityUtility.RunWithElevatedPrivilegesOnWeb procAddEnronment = null;
+      SecurityUtility.RunWithElevatedPrivilegesOnWeb refreshReceivers = null;
       if (web != null) {
         string value = typeof(ImageUploadItemEventReceiver).Assembly.FullName;
         for (int i = 0; i < web.EventReceivers.Count; i++) {
@@ -63,11 +63,11 @@ namespace Jaldevex.ImageUploadColumn {
           }
         }
         if (addUnsafeUpdates) {
-          if (procAddEnronment == null) procAddEnronment = delegate(SPWeb _web){
+          if (refreshReceivers == null) refreshReceivers = delegate(SPWeb _web){
             _web.AllowUnsafeUpdates = true;
             ImageUploadWebEventReceiver.RefreshEventReceivers(_web, listImageUpload);
           };
-          SecurityUtility.RunWithElevatedPrivileges(web, procAddEnronment);
+          SecurityUtility.RunWithElevatedPrivileges(web, refreshReceivers);
 
         } else {
           RefreshEventReceivers(web, listImageUpload);
@@ -115,9 +115,9 @@ namespace Jaldevex.ImageUploadColumn {
     }
 
     private static void FixListImagesUrl(SPList list) {
-      List<ImageUploadField> fields = Utility.GetFiledsByType<ImageUploadField>(list.Fields);
+      List<ImageUploadField> fields = Utility.GetFieldsByType<ImageUploadField>(list.Fields);
       if (fields != null && 0 < fields.Count) {
-        using (var grandAccess = new ImageUploadEventReceiverManager(true)) {
+        using (var receiverManager = new ImageUploadEventReceiverManager(true)) {
           SPQuery query = new SPQuery();
           // The query loads only the image columns.
           query.ViewFields = QueryBuilder.BuildViewFieldsPart(fields.ToArray());

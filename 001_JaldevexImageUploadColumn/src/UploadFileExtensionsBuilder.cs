@@ -18,22 +18,21 @@ namespace Jaldevex.ImageUploadColumn
         public static string ConvertToString(List<string> fileExtensions)
         {
             StringBuilder sbFileExtensions = new StringBuilder();
-            // The flag name is inverted: true means nothing has been written yet, so no comma
-            // precedes the first entry.
-            bool afterFirst = true;
+            // No comma precedes the first entry.
+            bool isFirst = true;
             for (int i = 0; i < fileExtensions.Count; i++)
             {
                 string fileExt = fileExtensions[i];
                 // Null or empty entries are skipped without leaving an empty slot between commas.
                 if (!string.IsNullOrEmpty(fileExt))
                 {
-                    if (!afterFirst)
+                    if (!isFirst)
                     {
                         sbFileExtensions.Append(",");
                     }
                     else
                     {
-                        afterFirst = false;
+                        isFirst = false;
                     }
 
                     sbFileExtensions.Append(fileExt.ToLowerInvariant());

@@ -15,7 +15,7 @@ namespace Jaldevex.ImageUploadColumnCommon
         /// <summary>
         /// The fields of type T, in collection order.
         /// </summary>
-        public static List<T> GetFiledsByType<T>(SPFieldCollection fields) where T : SPField
+        public static List<T> GetFieldsByType<T>(SPFieldCollection fields) where T : SPField
         {
             List<T> result = new List<T>();
             foreach (SPField field in fields)

@@ -128,7 +128,7 @@ namespace Jaldevex.ImageUploadColumn.CONTROLTEMPLATES.Jaldevex.ImageUploadColumn
         /// </summary>
         int GetMaxSize(bool width)
         {
-            int nSize = width ? 0 : 0;
+            int nSize = 0;
             if (RadioResizeYes.Checked)
             {
                 int n;
@@ -211,8 +211,8 @@ namespace Jaldevex.ImageUploadColumn.CONTROLTEMPLATES.Jaldevex.ImageUploadColumn
                 // the item form to Source, with no link display and no resize.
                 if (!IsPostBack)
                 {
-                    _sizeEditor.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeType : ImageSizeType.Default);
-                    _sizeEditorInItemForm.SizeType = (ImageSizeType)((imageField != null) ? imageField.ImageSizeTypeInItemForm : ImageSizeType.AsInListViews);
+                    _sizeEditor.SizeType = (imageField != null) ? imageField.ImageSizeType : ImageSizeType.Default;
+                    _sizeEditorInItemForm.SizeType = (imageField != null) ? imageField.ImageSizeTypeInItemForm : ImageSizeType.AsInListViews;
                     CheckShowAsLink.Checked = (imageField != null) ? imageField.ShowAsLink : false;
                     CheckShowAsLink.Text = Jaldevex_ImageUpload.txt_ShowAsLink;
 
@@ -334,23 +334,23 @@ namespace Jaldevex.ImageUploadColumn.CONTROLTEMPLATES.Jaldevex.ImageUploadColumn
                 string strAcceptableExtensions = "";
                 if (CheckBoxUseFilter.Checked)
                 {
-                    List<string> Extensions = new List<string>();
+                    List<string> extensions = new List<string>();
                     // Free-text extensions are added before the checked ones. Duplicates are
                     // passed to ConvertToString as entered.
-                    string[] aAdditionalExntensions = UploadFileExtensionsBuilder.GetFileExtensions(TextBoxAdditionalExtensions.Text);
-                    for (int i = 0; i < aAdditionalExntensions.Length; i++)
+                    string[] additionalExtensions = UploadFileExtensionsBuilder.GetFileExtensions(TextBoxAdditionalExtensions.Text);
+                    for (int i = 0; i < additionalExtensions.Length; i++)
                     {
-                        Extensions.Add(aAdditionalExntensions[i]);
+                        extensions.Add(additionalExtensions[i]);
                     }
                     for (int i = 0; i < CheckBoxList.Items.Count; i++)
                     {
                         ListItem item = CheckBoxList.Items[i];
                         if (item.Selected)
                         {
-                            Extensions.Add(item.Value);
+                            extensions.Add(item.Value);
                         }
                     }
-                    strAcceptableExtensions = UploadFileExtensionsBuilder.ConvertToString(Extensions);
+                    strAcceptableExtensions = UploadFileExtensionsBuilder.ConvertToString(extensions);
                 }
                 else
                 {
@@ -362,16 +362,16 @@ namespace Jaldevex.ImageUploadColumn.CONTROLTEMPLATES.Jaldevex.ImageUploadColumn
                 // The cast result is used without a null check, so this method expects an
                 // ImageUploadField.
                 ImageUploadField imageField = field as ImageUploadField;
-                imageField.Helper.SetPropertyValue("AcceptableFileExtensions", strAcceptableExtensions, bNewField);
-                imageField.Helper.SetPropertyValue("ImageSize", (int)_sizeEditor.SizeType, bNewField);
-                imageField.Helper.SetPropertyValue("ImageWidth", _sizeEditor.ImageWidth, bNewField);
-                imageField.Helper.SetPropertyValue("ImageHeight", _sizeEditor.ImageHeight, bNewField);
-                imageField.Helper.SetPropertyValue("ImageSizeInItemForm", (int)_sizeEditorInItemForm.SizeType, bNewField);
-                imageField.Helper.SetPropertyValue("ImageWidthInItemForm", _sizeEditorInItemForm.ImageWidth, bNewField);
-                imageField.Helper.SetPropertyValue("ImageHeightInItemForm", _sizeEditorInItemForm.ImageHeight, bNewField);
-                imageField.Helper.SetPropertyValue("MaxWidth", GetMaxSize(true), bNewField);
-                imageField.Helper.SetPropertyValue("MaxHeight", GetMaxSize(false), bNewField);
-                imageField.Helper.SetPropertyValue("ShowAsLink", CheckShowAsLink.Checked, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_AcceptableFileExtensions, strAcceptableExtensions, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageSizeType, (int)_sizeEditor.SizeType, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageWidth, _sizeEditor.ImageWidth, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageHeight, _sizeEditor.ImageHeight, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageSizeTypeInItemForm, (int)_sizeEditorInItemForm.SizeType, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageWidthInItemForm, _sizeEditorInItemForm.ImageWidth, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ImageHeightInItemForm, _sizeEditorInItemForm.ImageHeight, bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_MaxWidth, GetMaxSize(true), bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_MaxHeight, GetMaxSize(false), bNewField);
+                imageField.Helper.SetPropertyValue(ImageUploadField.PROPERTY_ShowAsLink, CheckShowAsLink.Checked, bNewField);
 
                 // For an existing field on a list, the event receiver is attached to the list
                 // again so the new settings take effect. New fields are skipped here.
