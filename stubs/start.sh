@@ -21,7 +21,7 @@ if [ -n "$need" ]; then
   $sudo apt-get update
   DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y --no-install-recommends $need
 fi
-main=001_JaldevexImageUploadColumn
+main=Jaldevex.ImageUploadColumn
 [ "${SKIP_BUILD:-}" = 1 ] || dotnet build -nologo -v q "$main/Jaldevex.ImageUploadColumn.csproj"
 
 site=${SITE:-$root/site}
@@ -36,8 +36,8 @@ cp "$main"/src/Layouts/Jaldevex/ImageUploadColumn/*.ashx "$main"/src/Layouts/Jal
 cp -r "$main"/src/Images/. "$site/_layouts/images/"
 cp "$main"/src/Features/Jaldevex/ImageUploadColumn/*.xml "$site/FEATURES/Jaldevex.ImageUploadColumn/"
 cp "$main"/src/XML/*.xml "$site/XML/"
-cp 003_JaldevexImageUploadColumnPLLayou/src/*.aspx "$site/_admin/Jaldevex.ImageUploadColumnPL/"
-[ -d 002_JaldevexImageUploadColumnCommon/example ] && cp 002_JaldevexImageUploadColumnCommon/example/* "$site/_layouts/"
+cp Jaldevex.ImageUploadColumnPL/src/*.aspx "$site/_admin/Jaldevex.ImageUploadColumnPL/"
+[ -d Jaldevex.ImageUploadColumnCommon/example ] && cp Jaldevex.ImageUploadColumnCommon/example/* "$site/_layouts/"
 
 run="$site/run"
 mono="include /etc/nginx/fastcgi.conf; fastcgi_param PATH_INFO \"\"; fastcgi_pass 127.0.0.1:$((port + 1));"

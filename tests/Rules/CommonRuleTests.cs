@@ -86,7 +86,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Rules
         /// <summary>The product's public key, as the licence page holds it.</summary>
         static string ProductKey()
         {
-            var source = System.IO.File.ReadAllText(System.IO.Path.Combine(Web.SiteFixture.RepoRoot(), "003_JaldevexImageUploadColumnPLLayou", "src", "ProductLicense.aspx.cs"));
+            var source = System.IO.File.ReadAllText(System.IO.Path.Combine(Web.SiteFixture.RepoRoot(), "Jaldevex.ImageUploadColumnPL", "src", "ProductLicense.aspx.cs"));
             var start = source.IndexOf("<RSAKeyValue>");
             return source.Substring(start, source.IndexOf("</RSAKeyValue>") + "</RSAKeyValue>".Length - start);
         }

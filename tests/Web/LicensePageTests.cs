@@ -42,7 +42,7 @@ namespace Jaldevex.ImageUploadColumn.Tests.Web
         public void ShowsTheFeaturePropertiesAndEmptyLicenceTables()
         {
             var html = Page("Farm").Html;
-            var feature = File.ReadAllText(Path.Combine(SiteFixture.RepoRoot(), "001_JaldevexImageUploadColumn/src/Features/Jaldevex/ImageUploadColumn/Feature.xml"));
+            var feature = File.ReadAllText(Path.Combine(SiteFixture.RepoRoot(), "Jaldevex.ImageUploadColumn/src/Features/Jaldevex/ImageUploadColumn/Feature.xml"));
             foreach (var label in new[] { "ProductName", "Version", "Description" })
             {
                 var value = Regex.Match(feature, "Key=\"" + label + "\" Value=\"([^\"]+)\"").Groups[1].Value;
